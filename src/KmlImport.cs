@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using DarkUI.Docking;
 using System.IO;
+using System.IO.Compression;
 using GDPlugin;
 using Utilities;
 
@@ -188,6 +189,35 @@ namespace KmlImportPlugin
                     }
                 }
                 // The refresh runs whether or not any fence was added.
+                gdGCS.MainView.Mission.ForceMissionUpdate();
+            }
+        }
+
+        private void ImportKMLSurveyPolygon_Click(object sender, EventArgs e)
+        {
+            ImportKMLAreas((name, bounds) => gdGCS.MainView.Mission.AddSurvey(new Survey { Name = name, Bounds = bounds }));
+        }
+
+        private void ImportKMLCorridorPolygon_Click(object sender, EventArgs e)
+        {
+            ImportKMLAreas((name, bounds) => gdGCS.MainView.Mission.AddCorridor(new Corridor { Name = name, Bounds = bounds }));
+        }
+
+        /// <summary>
+        /// Hands each entry of the picked file to addArea, named by its key, then refreshes the
+        /// mission whether or not any area was added.
+        /// </summary>
+        private void ImportKMLAreas(Action<string, List<PointLatLngAlt>> addArea)
+        {
+            using (var fileDialog = new OpenFileDialog())
+            {
+                fileDialog.Filter = "KML File|*.kml;*.kmz";
+                fileDialog.ShowDialog();
+
+                foreach (var item in KmlReader.GetInstance().ParseKmlFile(fileDialog.FileName))
+                {
+                    addArea(item.Key, item.Value);
+                }
                 gdGCS.MainView.Mission.ForceMissionUpdate();
             }
         }
