@@ -165,7 +165,7 @@ namespace KmlImportPlugin
                 string fname = fileDialog.FileName;
 
                 // Each dictionary entry becomes one fence, named by its key, so names follow the
-                // de-duplication rules in ParseGeometry.
+                // de-duplication rules in ParseGeometry. Entries with no coordinates are skipped.
                 Dictionary<string, List<PointLatLngAlt>> fenceKeyValuePairs = KmlReader.GetInstance().ParseKmlFile(fname);
 
                 if (fenceKeyValuePairs.Count > 0)
@@ -173,6 +173,8 @@ namespace KmlImportPlugin
                     foreach (var key in fenceKeyValuePairs)
                     {
                         (List<PointLatLngAlt> toMat, string name) = (key.Value, key.Key);
+                        if (toMat.Count == 0)
+                            continue;
                         GeoFence geoFence = new GeoFence();
                         geoFence.Bounds = toMat;
                         geoFence.Name = name;
@@ -274,19 +276,22 @@ namespace KmlImportPlugin
             // parsed directly as KML.
             if (filePath.ToLower().Contains(".kmz"))
             {
-                var zip = System.IO.Compression.ZipFile.OpenRead(filePath);
-                // With no entry whose name contains "kml", filePath is left unchanged and the
-                // archive itself goes on to the parser.
-                if (!zip.Entries.Any(x => x.Name.ToLower().Contains("kml")))
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(filePath))
                 {
-                   return;
+                    // With no entry whose name contains "kml", filePath is set to null, so the
+                    // caller reads nothing.
+                    if (!zip.Entries.Any(x => x.Name.ToLower().Contains("kml")))
+                    {
+                       filePath = null;
+                       return;
+                    }
+                    // Only the first matching entry is used. It is written to the temp folder under
+                    // its own name, overwriting any earlier file of that name. filePath is redirected
+                    // there, so the caller reads the extracted copy.
+                    var kmlfile = zip.Entries.First(x => x.Name.ToLower().Contains("kml"));
+                    filePath = Path.GetTempPath() + kmlfile.Name;
+                    kmlfile.ExtractToFile(Path.GetTempPath() + kmlfile.Name, overwrite:true);
                 }
-                // Only the first matching entry is used. It is written to the temp folder under
-                // its own name, overwriting any earlier file of that name. filePath is redirected
-                // there, so the caller reads the extracted copy.
-                var kmlfile = zip.Entries.First(x => x.Name.ToLower().Contains("kml"));
-                filePath = Path.GetTempPath() + kmlfile.Name;
-                kmlfile.ExtractToFile(Path.GetTempPath() + kmlfile.Name, overwrite:true);
             }
         }
 
@@ -298,10 +303,13 @@ namespace KmlImportPlugin
         public Dictionary<string, List<PointLatLngAlt>> ParseKmlFile(string filePath)
         {
             var ret = new Dictionary<string, List<PointLatLngAlt>>();
-            // A missing or empty path returns an empty dictionary, so callers add nothing.
+            // A missing or empty path, or a KMZ holding no KML, returns an empty dictionary, so
+            // callers add nothing.
             if (File.Exists(filePath))
             {
                 ProcessKmz(ref filePath);
+                if (filePath == null)
+                    return ret;
                 string kmlrawstring = "";
                 using (var stream = new StreamReader(File.OpenRead(filePath)))
                 {
@@ -338,13 +346,17 @@ namespace KmlImportPlugin
         {
             var list = new List<PointLatLngAlt>();
 
-            // A placemark without a name falls back to its geometry's Id, and ret is keyed by this
+            // A placemark without a geometry adds nothing.
+            if (geo == null)
+                return;
+
+            // A placemark without a name falls back to its geometry's Id, or "", and ret is keyed by this
             // name, so it must be unique. Clashes are resolved first by appending the geometry Id,
             // then its ToString text. For example, a second "Area" whose geometry Id is "p2"
             // becomes "Areap2".
             if (string.IsNullOrEmpty(name))
             {
-                name = geo.Id;
+                name = geo.Id ?? string.Empty;
             }
 
             if (ret.ContainsKey(name))
@@ -372,7 +384,7 @@ namespace KmlImportPlugin
                 if (poly == null)
                     return;
 
-                if (poly.OuterBoundary == null)
+                if (poly.OuterBoundary?.LinearRing?.Coordinates == null)
                     return;
 
                 // Only the outer ring is read; holes in the polygon are ignored. A missing
@@ -431,13 +443,16 @@ namespace KmlImportPlugin
                 return;
             }
 
-            // Each child geometry is parsed under the parent name plus the child's Id, so that
-            // children do not collide with each other or with the parent.
+            // Each child geometry is parsed under the parent name plus the child's Id, or its
+            // position when it has none, so that children do not collide with each other or with
+            // the parent.
             if (type == typeof(SharpKml.Dom.MultipleGeometry))
             {
+                var index = 0;
                 foreach (var item in ((SharpKml.Dom.MultipleGeometry)geo).Geometry)
                 {
-                    ParseGeometry(item, name + item.Id, ret);
+                    ParseGeometry(item, name + (item.Id ?? index.ToString()), ret);
+                    index++;
                 }
             }
         }

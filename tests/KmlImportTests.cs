@@ -13,7 +13,8 @@ using Xunit;
 public class KmlImportTests
 {
     // A Folder in a Document, two polygons of one name, an unnamed line string with an id, two
-    // points and a MultiGeometry holding a line string and a point.
+    // points, a MultiGeometry holding a line string and a point, an unnamed line string with no id
+    // and a MultiGeometry holding three line strings with no ids.
     const string Kml = @"<kml xmlns='http://www.opengis.net/kml/2.2'><Document><Folder>
 <Placemark><name>Area</name><Polygon id='p1'><outerBoundaryIs><LinearRing><coordinates>1,2,3 4,5,6 1,2,3</coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>
 <Placemark><name>Area</name><Polygon id='p2'><outerBoundaryIs><LinearRing><coordinates>7,8 9,10 7,8</coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>
@@ -23,10 +24,12 @@ public class KmlImportTests
 <Placemark><name>P1</name><Point><coordinates>17,18,19</coordinates></Point></Placemark>
 <Placemark><name>P2</name><Point><coordinates>20,21</coordinates></Point></Placemark>
 <Placemark><name>M</name><MultiGeometry><LineString id='a'><coordinates>22,23 24,25</coordinates></LineString><Point id='b'><coordinates>26,27,28</coordinates></Point></MultiGeometry></Placemark>
+<Placemark><LineString><coordinates>29,30</coordinates></LineString></Placemark>
+<Placemark><name>N</name><MultiGeometry><LineString><coordinates>31,32</coordinates></LineString><LineString><coordinates>33,34</coordinates></LineString><LineString><coordinates>35,36</coordinates></LineString></MultiGeometry></Placemark>
 </Document></kml>";
 
     const string Parsed = "Area: 2,1,3 5,4,6 2,1,3 | Areap2: 8,7,0 10,9,0 8,7,0 | l1: 12,11,13 15,14,16 | "
-        + "PointList: 18,17,19 21,20,0 27,26,28 | Ma: 23,22,0 25,24,0";
+        + "PointList: 18,17,19 21,20,0 27,26,28 | Ma: 23,22,0 25,24,0 | : 30,29,0 | N0: 32,31,0 | N1: 34,33,0 | N2: 36,35,0";
 
     // Two shapes, as a user picks them from the File menu.
     const string Shapes = @"<kml><Document>
