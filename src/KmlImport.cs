@@ -282,8 +282,8 @@ namespace KmlImportPlugin
                     // caller reads nothing.
                     if (!zip.Entries.Any(x => x.Name.ToLower().Contains("kml")))
                     {
-                       filePath = null;
-                       return;
+                        filePath = null;
+                        return;
                     }
                     // Only the first matching entry is used. It is written to the temp folder under
                     // its own name, overwriting any earlier file of that name. filePath is redirected
