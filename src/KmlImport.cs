@@ -129,17 +129,17 @@ namespace KmlImportPlugin
                     {
                         List<Locationwp> list = new List<Locationwp>();
 
-                        foreach (var item2 in item.Value)
+                        foreach (var point in item.Value)
                         {
                             // The altitude is taken as stored in the file, or 0 when absent, and
                             // narrowed to float.
-                            var alt = item2.Alt;
+                            var alt = point.Alt;
 
                             list.Add(new Locationwp
                             {
                                 id = 16,
-                                lat = item2.Lat,
-                                lng = item2.Lng,
+                                lat = point.Lat,
+                                lng = point.Lng,
                                 alt = (float)alt,
                                 frame = 3
                             });
@@ -170,21 +170,21 @@ namespace KmlImportPlugin
 
                 if (fenceKeyValuePairs.Count > 0)
                 {
-                    foreach (var key in fenceKeyValuePairs)
+                    foreach (var entry in fenceKeyValuePairs)
                     {
-                        (List<PointLatLngAlt> toMat, string name) = (key.Value, key.Key);
-                        if (toMat.Count == 0)
+                        (List<PointLatLngAlt> bounds, string name) = (entry.Value, entry.Key);
+                        if (bounds.Count == 0)
                             continue;
                         GeoFence geoFence = new GeoFence();
-                        geoFence.Bounds = toMat;
+                        geoFence.Bounds = bounds;
                         geoFence.Name = name;
                         // The fence's waypoint is placed at the first bound point. Its coordinates
                         // are narrowed to float.
                         geoFence.Waypoint = new Locationwp
                         {
-                            lat = (float)toMat.First().Lat,
-                            lng = (float)toMat.First().Lng,
-                            alt = (float)toMat.First().Alt,
+                            lat = (float)bounds.First().Lat,
+                            lng = (float)bounds.First().Lng,
+                            alt = (float)bounds.First().Alt,
                             id = 5002
                         };
                         gdGCS.MainView.Mission.AddFence(geoFence);
@@ -234,7 +234,7 @@ namespace KmlImportPlugin
         }
 
         /// <summary>
-        /// Extracts the placemarks from a feature, adding it as an element doesn't suffice as we're not deseralizing a specific KML block.
+        /// Extracts the placemarks from a feature, adding it as an element doesn't suffice as we're not deserializing a specific KML block.
         /// </summary>
         /// <param name="feature"></param>
         /// <param name="placemarks"></param>
@@ -296,7 +296,7 @@ namespace KmlImportPlugin
         }
 
         /// <summary>
-        /// Parses a KML file and returns a dictionary of all items deemed as a placemark and it's corresponding coordinates.
+        /// Parses a KML file and returns a dictionary of all items deemed as a placemark and its corresponding coordinates.
         /// </summary>
         /// <param name="filePath"></param>
         /// <returns></returns>
@@ -316,13 +316,13 @@ namespace KmlImportPlugin
                     kmlrawstring = stream.ReadToEnd();
                     stream.Close();
                 }
-                SharpKml.Base.Parser obj = new SharpKml.Base.Parser();
-                obj.ParseString(kmlrawstring, true);
+                SharpKml.Base.Parser parser = new SharpKml.Base.Parser();
+                parser.ParseString(kmlrawstring, true);
 
                 List<SharpKml.Dom.Placemark> placemarks = new List<SharpKml.Dom.Placemark>();
                 // If the document root is not a Kml element, no placemarks are read and the result
                 // is empty.
-                if (obj.Root is SharpKml.Dom.Kml kmlRoot)
+                if (parser.Root is SharpKml.Dom.Kml kmlRoot)
                 {
                     ExtractPlacemarks(kmlRoot.Feature, placemarks);
 
