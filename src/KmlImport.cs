@@ -52,7 +52,7 @@ namespace KmlImportPlugin
             // The search covers only the top level of the menu strip and must find "Menu_File". If
             // it is missing, no menu is added. The first match is cast to a drop-down button when
             // the items are appended.
-            ToolStripItem[] items = ((ToolStrip)gdGCS.MainView.GetInstance().TopMenuToolStrip).Items.Find("Menu_File", false);
+            ToolStripItem[] items = gdGCS.MainView.GetInstance().TopMenuToolStrip.Items.Find("Menu_File", false);
 
             if (items.Length > 0)
             {
@@ -133,14 +133,12 @@ namespace KmlImportPlugin
                         {
                             // The altitude is taken as stored in the file, or 0 when absent, and
                             // narrowed to float.
-                            var alt = point.Alt;
-
                             list.Add(new Locationwp
                             {
                                 id = 16,
                                 lat = point.Lat,
                                 lng = point.Lng,
-                                alt = (float)alt,
+                                alt = (float)point.Alt,
                                 frame = 3
                             });
                         }
@@ -172,12 +170,12 @@ namespace KmlImportPlugin
                 {
                     foreach (var entry in fenceKeyValuePairs)
                     {
-                        (List<PointLatLngAlt> bounds, string name) = (entry.Value, entry.Key);
+                        var bounds = entry.Value;
                         if (bounds.Count == 0)
                             continue;
                         GeoFence geoFence = new GeoFence();
                         geoFence.Bounds = bounds;
-                        geoFence.Name = name;
+                        geoFence.Name = entry.Key;
                         // The fence's waypoint is placed at the first bound point. Its coordinates
                         // are narrowed to float.
                         geoFence.Waypoint = new Locationwp
@@ -290,7 +288,7 @@ namespace KmlImportPlugin
                     // there, so the caller reads the extracted copy.
                     var kmlfile = zip.Entries.First(x => x.Name.ToLower().Contains("kml"));
                     filePath = Path.GetTempPath() + kmlfile.Name;
-                    kmlfile.ExtractToFile(Path.GetTempPath() + kmlfile.Name, overwrite:true);
+                    kmlfile.ExtractToFile(filePath, overwrite:true);
                 }
             }
         }
@@ -310,11 +308,10 @@ namespace KmlImportPlugin
                 ProcessKmz(ref filePath);
                 if (filePath == null)
                     return ret;
-                string kmlrawstring = "";
+                string kmlrawstring;
                 using (var stream = new StreamReader(File.OpenRead(filePath)))
                 {
                     kmlrawstring = stream.ReadToEnd();
-                    stream.Close();
                 }
                 SharpKml.Base.Parser parser = new SharpKml.Base.Parser();
                 parser.ParseString(kmlrawstring, true);
