@@ -378,9 +378,6 @@ namespace KmlImportPlugin
             if (type == typeof(SharpKml.Dom.Polygon))
             {
                 var poly = (SharpKml.Dom.Polygon)geo;
-                if (poly == null)
-                    return;
-
                 if (poly.OuterBoundary?.LinearRing?.Coordinates == null)
                     return;
 
@@ -397,9 +394,6 @@ namespace KmlImportPlugin
             if (type == typeof(SharpKml.Dom.LineString))
             {
                 var line = (SharpKml.Dom.LineString)geo;
-
-                if (line == null)
-                    return;
 
                 if (line.Coordinates == null)
                     return;
@@ -418,9 +412,6 @@ namespace KmlImportPlugin
             {
                 var point = (SharpKml.Dom.Point)geo;
 
-                if (point == null)
-                    return;
-
                 if (point.Coordinate == null)
                     return;
 
@@ -429,7 +420,7 @@ namespace KmlImportPlugin
                 // re-added with the new point appended.
                 if (ret.ContainsKey("PointList"))
                 {
-                    list = ret.First(x => x.Key.Equals("PointList")).Value;
+                    list = ret["PointList"];
                     ret.Remove("PointList");
                 }
 
