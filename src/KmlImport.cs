@@ -274,7 +274,7 @@ namespace KmlImportPlugin
             // parsed directly as KML.
             if (filePath.ToLower().Contains(".kmz"))
             {
-                using (var zip = System.IO.Compression.ZipFile.OpenRead(filePath))
+                using (var zip = ZipFile.OpenRead(filePath))
                 {
                     // With no entry whose name contains "kml", filePath is set to null, so the
                     // caller reads nothing.
